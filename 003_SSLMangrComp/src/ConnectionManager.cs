@@ -152,6 +152,7 @@ namespace SSLMangrComp
                     if (nPresenceType == RADIO_STATUS_TIMEOUT)
                     {
                         m_linkManager.shutDownListen(mMode);
+                        RemoveHandles();
                     }
                 }
                 // we do not have handlings in the LinkManager for connection timeout but we can use underlying layers timeout change and check for specific possible exceptions

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace SSLMangrComp.Packets
@@ -19,4 +20,16 @@ namespace SSLMangrComp.Packets
     public enum SubscriptionState { Rejected = 1, Accepted = 2, Terminated = 3, RefreshAccepted = 4 };
 
     public enum KeepAliveType { Request = 0, Ack = 1 };
+
+    /// <summary>
+    /// A message of the PN protocol: [MessageID 1][DialogID 2][body].
+    /// </summary>
+    public abstract class PacketBase
+    {
+        public byte MessageID;
+        public ushort DialogID;
+        public DateTime PacketDataTime = DateTime.Now;
+
+        public abstract string getPacketDescription();
+    }
 }
