@@ -10,11 +10,6 @@ public class CertificateValidationTests
 {
     private readonly SSLMangrComp.SSLMangrComp component = new SSLMangrComp.SSLMangrComp();
 
-    public CertificateValidationTests()
-    {
-        EnsureDeployed();
-    }
-
     [Fact]
     public void DeployedCertificates_AreValid_AsRawDataAndAsFiles()
     {

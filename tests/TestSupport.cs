@@ -36,7 +36,8 @@ static class TestSupport
     public static string ClientCertBase64 => Convert.ToBase64String(File.ReadAllBytes(Path.Combine(CertFolder, "client.pfx")));
     public static string Passphrase => File.ReadAllText(Path.Combine(CertFolder, "clientPassphrase.pfx.passwd"));
 
-    public static void EnsureDeployed()
+    // Every test that reads the deployed certificates finds them, also on a fresh machine
+    static TestSupport()
     {
         if (!File.Exists(Path.Combine(CertFolder, "client.pfx")))
             RunGenerator(AppContext.BaseDirectory, Path.GetTempPath());
@@ -49,7 +50,6 @@ static class TestSupport
         {
             if (pnPort == 0)
             {
-                EnsureDeployed();
                 string radios = Path.GetTempFileName();
                 File.WriteAllText(radios, "# test radios\n1001 192.0.2.11 present\n1002 192.0.2.12 absent\n");
                 pnPort = FreePort();
