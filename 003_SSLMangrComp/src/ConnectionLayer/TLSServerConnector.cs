@@ -22,6 +22,7 @@ namespace SSLMangrComp.ConnectionLayer
         public void StartListner(IPAddress pnIPAddress, string CACertificateFile, string ClientKeyFile, string DHParamFilePath, string ClientKeyPassphrase, string CipherSuite, SubscriptionType LMode)
         {
             ShutdownServer();
+            // The deployed DH parameters must be there; the .NET TLS behind the wrapper takes none
             try
             {
                 DH.FromParametersPEM(BIO.File(DHParamFilePath, "r")).Dispose();
