@@ -21,6 +21,8 @@ namespace SSLMangrComp.ConnectionLayer
         //This class represent client TLS connector
         private static TcpClient client = null;
         private OpenSSL.SslStream sslStream = null;
+        // The trusted CA certificates that Connect was given
+        private X509Chain caCerts = null;
 
         ErrorReporter ER = ErrorReporter.Instance;
 
@@ -56,6 +58,7 @@ namespace SSLMangrComp.ConnectionLayer
                 X509Certificate myCert = X509Certificate.FromDER(new BIO(Convert.FromBase64String(CACertificateFilename)));
                 X509Certificate cert = X509Certificate.FromPKCS12(new BIO(Convert.FromBase64String(ClientKeyFilename)), ClientKeyPassphrase);
                 myCertCol.Add(cert);
+                caCerts = new X509Chain(myCert.PEM);
                 // We are creating a TcpClient given by the .NET library
                 client = new TcpClient(pnIPAddress.ToString(), portNumber);
                 // We pass the TcpClient to SslStream for securly sending bytes over the TcpClient
@@ -63,7 +66,7 @@ namespace SSLMangrComp.ConnectionLayer
 
                 bool saveCipherList = sslStream.SetCipherList(CpiherSuite);
 
-                sslStream.AuthenticateAsClient(pnIPAddress.ToString(), myCertCol, new X509Chain(myCert.PEM), SslProtocols.Tls, SslStrength.All, false);
+                sslStream.AuthenticateAsClient(pnIPAddress.ToString(), myCertCol, caCerts, SslProtocols.Tls, SslStrength.All, false);
 
                  // Mutually Authenticated client or not
                 if (sslStream.IsMutuallyAuthenticated == false)
@@ -176,10 +179,10 @@ namespace SSLMangrComp.ConnectionLayer
                 case VerifyResult.X509_V_ERR_UNABLE_TO_VERIFY_LEAF_SIGNATURE:
                 case VerifyResult.X509_V_ERR_UNABLE_TO_GET_ISSUER_CERT_LOCALLY:
                 case VerifyResult.X509_V_ERR_CERT_UNTRUSTED:
-                    bIsProblem = CheckCert(cert, chain);
+                    bIsProblem = CheckCert(cert, caCerts);
                     break;
                 case VerifyResult.X509_V_ERR_DEPTH_ZERO_SELF_SIGNED_CERT:
-                    bIsProblem = CheckCert(cert, chain);
+                    bIsProblem = CheckCert(cert, caCerts);
                     if (bIsProblem == false)
                     {
                         ER.SetErrorReportCategory(ErrorCategory.CertificateError);
@@ -187,7 +190,7 @@ namespace SSLMangrComp.ConnectionLayer
                     }
                     break;
                 case VerifyResult.X509_V_ERR_SELF_SIGNED_CERT_IN_CHAIN:
-                    bIsProblem = CheckCert(cert, chain);
+                    bIsProblem = CheckCert(cert, caCerts);
                     break;
                 default:
                     bIsProblem = false;
@@ -231,7 +234,7 @@ namespace SSLMangrComp.ConnectionLayer
             {
                 foreach (X509Certificate CheckedCert in chain)
                 {
-                    if (cert == CheckedCert)
+                    if (cert.PEM == CheckedCert.PEM)
                     {
                         bIsValid = true;
                         break;
