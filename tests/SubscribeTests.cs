@@ -36,6 +36,23 @@ public class SubscribeTests
         Assert.Equal(1, Subscribe("127.0.0.1", (uint)PNPort, 0, 10, "1001", "10", out radioIP, out errorCat));
     }
 
+    // The handshake succeeds, so the silent server lets the subscription time out
+    [Theory]
+    [InlineData(OpenSSL.SslProtocols.Tls12, false)]
+    [InlineData(OpenSSL.SslProtocols.Tls, true)]
+    public void Secure_HandshakesOverTls12_AndWhenAnotherCAIsNamedFirst(OpenSSL.SslProtocols protocols, bool otherCAFirst)
+    {
+        using (RSA key = RSA.Create(2048))
+        {
+            string otherCA = otherCAFirst ? new CertificateRequest("CN=Other CA", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)).ExportCertificatePem() + "\n" : "";
+            int silent = StartSilentTlsServer(OpenSSL.X509.X509Certificate.FromPKCS12(new OpenSSL.Core.BIO(Convert.FromBase64String(ClientCertBase64)), Passphrase), protocols, otherCA);
+            string radioIP;
+            uint errorCat;
+            Assert.Equal((-7, 0u), (Subscribe("127.0.0.1", (uint)silent, 0, 10, "1001", "3", out radioIP, out errorCat), errorCat));
+        }
+    }
+
     [Fact]
     public void Secure_ReportsLinkAndArgumentErrors()
     {

@@ -75,12 +75,13 @@ static class TestSupport
             CACertBase64, ClientCertBase64, passphrase ?? Passphrase, out radioIP, out errorCat);
     }
 
-    /// <summary>A TLS server that requires a client certificate from the CA, reads and never answers.</summary>
-    public static int StartSilentTlsServer(X509Certificate identity)
+    /// <summary>A TLS server that requires a client certificate from the CA (after the CAs in
+    /// otherCAsPem, if any), reads and never answers.</summary>
+    public static int StartSilentTlsServer(X509Certificate identity, SslProtocols protocols = SslProtocols.Tls, string otherCAsPem = "")
     {
         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        X509Chain trust = new X509Chain(CACertPem);
+        X509Chain trust = new X509Chain(otherCAsPem + CACertPem);
         new Thread(() =>
         {
             while (true)
@@ -89,7 +90,7 @@ static class TestSupport
                 try
                 {
                     SslStream ssl = new SslStream(client.GetStream(), false, null, null);
-                    ssl.AuthenticateAsServer(identity, true, trust, SslProtocols.Tls, SslStrength.All, false);
+                    ssl.AuthenticateAsServer(identity, true, trust, protocols, SslStrength.All, false);
                     ssl.Read(new byte[256], 0, 256);
                 }
                 catch (Exception)

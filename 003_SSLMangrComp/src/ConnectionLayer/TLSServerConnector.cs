@@ -83,7 +83,7 @@ namespace SSLMangrComp.ConnectionLayer
             try
             {
                 ssl.SetCipherList(m_cipherSuite);
-                ssl.AuthenticateAsServer(m_cert, true, m_caCerts, SslProtocols.Tls, SslStrength.All, false);
+                ssl.AuthenticateAsServer(m_cert, true, m_caCerts, TLSClientConnector.TlsProtocols, SslStrength.All, false);
             }
             catch (Exception)
             {

@@ -21,6 +21,8 @@ namespace SSLMangrComp.ConnectionLayer
         //This class represent client TLS connector
         private static TcpClient client = null;
         private OpenSSL.SslStream sslStream = null;
+        // TLS 1.0 up to 1.2; OpenSSL allows no gap between the versions that it offers
+        internal const SslProtocols TlsProtocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
         // The trusted CA certificates that Connect was given
         private X509Chain caCerts = null;
 
@@ -66,7 +68,7 @@ namespace SSLMangrComp.ConnectionLayer
 
                 bool saveCipherList = sslStream.SetCipherList(CpiherSuite);
 
-                sslStream.AuthenticateAsClient(pnIPAddress.ToString(), myCertCol, caCerts, SslProtocols.Tls, SslStrength.All, false);
+                sslStream.AuthenticateAsClient(pnIPAddress.ToString(), myCertCol, caCerts, TlsProtocols, SslStrength.All, false);
 
                  // Mutually Authenticated client or not
                 if (sslStream.IsMutuallyAuthenticated == false)
@@ -78,7 +80,7 @@ namespace SSLMangrComp.ConnectionLayer
                 }
                 
                 // TLS or not
-                if (sslStream.SslProtocol != SslProtocols.Tls)
+                if ((sslStream.SslProtocol & TlsProtocols) == SslProtocols.None)
                 {
                     ShutdownClient();
                     ER.SetErrorReportCategory(ErrorCategory.ProtocolError);
@@ -215,8 +217,6 @@ namespace SSLMangrComp.ConnectionLayer
                         SelectedCert = cert;
                         break;
                     }
-
-                    cert.Dispose();
                 }
 
                 issuer.Dispose();
