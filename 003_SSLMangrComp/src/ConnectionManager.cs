@@ -69,7 +69,7 @@ namespace SSLMangrComp
 
             if (HandleError != null)
             {
-                HandleError -= new ErrorReceivedHandle(ConnectionManager_ErrorReceived);
+                HandleError -= new ErrorReceivedHandle(ErrorReceived);
             }
         }
 
