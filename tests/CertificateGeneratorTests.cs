@@ -24,6 +24,7 @@ public class CertificateGeneratorTests
             string passphrase = Passphrase;
             Assert.NotEqual(oldPassphrase, passphrase);
             oldPassphrase = passphrase;
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(CertFolder, "clientPassphrase.pfx.passwd")));
             X509Certificate2 cert = X509CertificateLoader.LoadPkcs12FromFile(Path.Combine(CertFolder, "client.pfx"), passphrase);
             X509Certificate2 ca = X509Certificate2.CreateFromPem(CACertPem);
             Assert.True(cert.HasPrivateKey);

@@ -78,7 +78,12 @@ namespace CertificateGenerator
                     File.SetAttributes(pwdFilePath, FileAttributes.Normal);
                 }
                 // The passphrase is stored as plain text because consumers need it to open
-                // client.pfx.
+                // client.pfx, in a file that is made anew so that only its owner may read it.
+                if (!OperatingSystem.IsWindows())
+                {
+                    File.Delete(pwdFilePath);
+                    new FileStream(pwdFilePath, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }).Dispose();
+                }
                 File.WriteAllText(pwdFilePath, sPassPhrase);
 
                 // Copy the cacert.pem to the Master data directory
