@@ -31,7 +31,7 @@ public class CertificateGeneratorTests
             // .NET shows the attributes last-encoded first: the encoding holds CN, O, C as "/CN=…/O=…/C=…" does
             Assert.Equal("C=US, O=Pritatro Solutions Inc, CN=Astro Subscriber CPS", cert.Subject);
             Assert.Equal(ca.SubjectName.RawData, cert.IssuerName.RawData);
-            Assert.Equal("1.2.840.113549.1.1.5", cert.SignatureAlgorithm.Value);
+            Assert.Equal("1.2.840.113549.1.1.11", cert.SignatureAlgorithm.Value);
             Assert.InRange((DateTime.Now - cert.NotBefore).TotalHours, 23.9, 24.1);
             Assert.InRange((cert.NotAfter - cert.NotBefore).TotalDays, 7300.9, 7301.1);
             Assert.Equal(new[] { "2.5.29.15", "2.5.29.37", "2.5.29.32" }, cert.Extensions.Select(e => e.Oid.Value));

@@ -62,7 +62,7 @@ namespace CertificateGenerator
             cert.AddExtension(new X509Extension(certCA, cert, "extendedKeyUsage", false, "1.3.6.1.5.5.7.3.1,1.3.6.1.5.5.7.3.2"));
             cert.AddExtension(new X509Extension(certCA, cert, "certificatePolicies", false, "1.3.6.1.4.1.19718.1000.0.1.1.0"));
             // The certificate is signed by the CA key, so it chains to the deployed cacert.pem.
-            cert.Sign(keyCA, MessageDigest.SHA1);
+            cert.Sign(keyCA, MessageDigest.SHA256);
     
             // Export certificate to PKCS #12 file
             using(PKCS12 p12 = new PKCS12(passPhrass, "NorleFen", key, cert, new OpenSSL.Core.Stack<X509Certificate>(), PKCS12.PBE.SHA1_3DES, PKCS12.PBE.SHA1_3DES, 1))

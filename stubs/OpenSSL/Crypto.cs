@@ -49,7 +49,7 @@ namespace OpenSSL.Crypto
             Name = name;
         }
 
-        public static MessageDigest SHA1 { get { return new MessageDigest(HashAlgorithmName.SHA1); } }
+        public static MessageDigest SHA256 { get { return new MessageDigest(HashAlgorithmName.SHA256); } }
     }
 
     /// <summary>Diffie-Hellman parameters, held by libcrypto.</summary>

@@ -135,7 +135,7 @@ namespace OpenSSL.X509
             foreach (X509Extension ext in extensions)
                 request.CertificateExtensions.Add(ext.Extension);
             byte[] serialNumber = new System.Numerics.BigInteger(serial).ToByteArray(false, true);
-            Cert = request.Create(issuer.Name, new RsaSignatureGenerator(key.Key, digest.Name), notBefore, notAfter, serialNumber);
+            Cert = request.Create(issuer.Name, X509SignatureGenerator.CreateForRSA(key.Key, RSASignaturePadding.Pkcs1), notBefore, notAfter, serialNumber);
         }
 
         public string PEM { get { return PemEncoding.WriteString("CERTIFICATE", Cert.RawData) + "\n"; } }
@@ -146,40 +146,6 @@ namespace OpenSSL.X509
         public void Dispose()
         {
             Cert?.Dispose();
-        }
-
-        // .NET's own RSA generator knows no SHA1 signature, the one digest that MessageDigest offers.
-        private class RsaSignatureGenerator : X509SignatureGenerator
-        {
-            private readonly System.Security.Cryptography.RSA key;
-            private readonly HashAlgorithmName hash;
-
-            public RsaSignatureGenerator(System.Security.Cryptography.RSA key, HashAlgorithmName hash)
-            {
-                this.key = key;
-                this.hash = hash;
-            }
-
-            public override byte[] GetSignatureAlgorithmIdentifier(HashAlgorithmName hashAlgorithm)
-            {
-                AsnWriter writer = new AsnWriter(AsnEncodingRules.DER);
-                using (writer.PushSequence())
-                {
-                    writer.WriteObjectIdentifier("1.2.840.113549.1.1.5"); // sha1WithRSAEncryption
-                    writer.WriteNull();
-                }
-                return writer.Encode();
-            }
-
-            public override byte[] SignData(byte[] data, HashAlgorithmName hashAlgorithm)
-            {
-                return key.SignData(data, hash, RSASignaturePadding.Pkcs1);
-            }
-
-            protected override PublicKey BuildPublicKey()
-            {
-                return new PublicKey(key);
-            }
         }
     }
 
