@@ -14,7 +14,7 @@ public class CertificateGeneratorTests
     public void Program_DeploysASignedClientCertificate_AndReplacesReadOnlyFilesOnASecondRun()
     {
         string tmp = Directory.CreateTempSubdirectory().FullName;
-        string oldPassphrase = null;
+        string oldPassphrase = null, oldSerial = null;
         for (int run = 0; run < 2; run++)
         {
             (int exitCode, string output) = RunGenerator(AppContext.BaseDirectory, tmp);
@@ -26,6 +26,8 @@ public class CertificateGeneratorTests
             oldPassphrase = passphrase;
             Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(CertFolder, "clientPassphrase.pfx.passwd")));
             X509Certificate2 cert = X509CertificateLoader.LoadPkcs12FromFile(Path.Combine(CertFolder, "client.pfx"), passphrase);
+            Assert.NotEqual(oldSerial, cert.SerialNumber);
+            oldSerial = cert.SerialNumber;
             X509Certificate2 ca = X509Certificate2.CreateFromPem(CACertPem);
             Assert.True(cert.HasPrivateKey);
             // .NET shows the attributes last-encoded first: the encoding holds CN, O, C as "/CN=…/O=…/C=…" does

@@ -52,10 +52,10 @@ namespace CertificateGenerator
     
             // Make client certificate
             X509Name name = new X509Name("/CN=Astro Subscriber CPS/O=Pritatro Solutions Inc/C=US");
-            // Serial is always 1. The start date is backdated by one day to allow for clock
+            // The serial is random. The start date is backdated by one day to allow for clock
             // differences between machines. With the default of 20 years the lifetime is 7300
             // days, which ignores leap days.
-            X509Certificate cert = new X509Certificate(1, name, "/CN=Astro Data Applications 3.0, Presence Notifier, Virtual CA/O=Pritatro_LMR_Customer/C=US", key, DateTime.Now - TimeSpan.FromDays(1), DateTime.Now + TimeSpan.FromDays(vaildYears * 365));
+            X509Certificate cert = new X509Certificate(System.Security.Cryptography.RandomNumberGenerator.GetInt32(1, int.MaxValue), name, "/CN=Astro Data Applications 3.0, Presence Notifier, Virtual CA/O=Pritatro_LMR_Customer/C=US", key, DateTime.Now - TimeSpan.FromDays(1), DateTime.Now + TimeSpan.FromDays(vaildYears * 365));
             // Critical keyUsage. The extendedKeyUsage values allow both server and client
             // authentication.
             cert.AddExtension(new X509Extension(certCA, cert, "keyUsage", true, "digitalSignature,keyEncipherment,keyAgreement"));
