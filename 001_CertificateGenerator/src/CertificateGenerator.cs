@@ -39,10 +39,12 @@ namespace CertificateGenerator
         public void generateCerts()
         {
             // Initialize CA key
-            CryptoKey keyCA = new CryptoKey(RSA.FromPrivateKey(BIO.File(patchToCAKey, "r"), passwordHandler, null));
+            using BIO caKeyFile = BIO.File(patchToCAKey, "r");
+            CryptoKey keyCA = new CryptoKey(RSA.FromPrivateKey(caKeyFile, passwordHandler, null));
     
             // Initialize CA certificate
-            X509Certificate certCA = new X509Certificate(BIO.File(patchToCACert, "r"));
+            using BIO caCertFile = BIO.File(patchToCACert, "r");
+            X509Certificate certCA = new X509Certificate(caCertFile);
     
             // Generate a new key pair for client certificate
             RSA rsa = new RSA();
