@@ -32,18 +32,13 @@ namespace SSLMangrComp
         // This method gets notification by LinkManager about Recieved packet by TLS client
         private void HandlePacket(Packets.PacketBase packet)
         {
-            // some temp data
-            string tmpTime = packet.PacketDataTime.ToLongTimeString();
-            string DlgIDinStr = packet.DialogID.ToString();
-            string decrp = packet.getPacketDescription();
             string desc = packet.getPacketDescription();
            
             if (desc == "Reliable Notify Message" || desc == "Unreliable Notify Message")
             {
                 PresenceInfo myPresence = PresenceInfo.Instance;
-                PresenceNotification myPresenceNotification = PresenceNotification.Instance;
                 // Building the presence object
-                myPresenceNotification = myPresence.SendPresenceNotification(packet);
+                PresenceNotification myPresenceNotification = myPresence.SendPresenceNotification(packet);
 
                 if (PacketReceived != null)
                 {
@@ -123,7 +118,7 @@ namespace SSLMangrComp
         public int InitiateConnection(ref PresenceNotification presNot, ref ErrorReport err)
         {
             int nPresenceType = this.RADIO_STATUS_UNKNOWN;
-            bool RecievedEx = false;
+            bool ReceivedEx = false;
             try
             {
                 PrepareForConnection();
@@ -134,10 +129,10 @@ namespace SSLMangrComp
                 err.ErrCat = m_ER.ReportCategory;
                 err.ErrorID = m_ER.ReportId;
                 ErrorReceived(err);
-                RecievedEx = true;
+                ReceivedEx = true;
             }
 
-            if (RecievedEx == false)
+            if (ReceivedEx == false)
             {
                 try
                 {
@@ -148,7 +143,7 @@ namespace SSLMangrComp
                     m_linkManager.Subscribe(mExpire, mEntityType, mEntity, mEvents, mMode);
 
                     // Wait until the result comes back from LinkManager or will timeout (set on the config)
-                    nPresenceType = WaitUntilResultReturnsOrTimout(ref presNot, ref err);
+                    nPresenceType = WaitUntilResultReturnsOrTimeout(ref presNot, ref err);
                     if (nPresenceType == RADIO_STATUS_TIMEOUT)
                     {
                         m_linkManager.shutDownListen(mMode);
@@ -213,10 +208,10 @@ namespace SSLMangrComp
 
         // Waits until the handlers have been removed by a received result or error, or until the
         // configured timeout (with a two seconds margin) has passed
-        private int WaitUntilResultReturnsOrTimout(ref PresenceNotification myReturnPn, ref ErrorReport myReturnErr)
+        private int WaitUntilResultReturnsOrTimeout(ref PresenceNotification myReturnPn, ref ErrorReport myReturnErr)
         {
             int nResult = RADIO_STATUS_TIMEOUT;
-            double dTimeout = nResult;
+            double dTimeout;
             bool bIsDone = false;
             DateTime startTime = DateTime.Now;
             Double.TryParse(mTimeout, out dTimeout);
@@ -227,15 +222,15 @@ namespace SSLMangrComp
                 if (PacketReceived == null || HandleError == null)
                 {
                     bIsDone = true;
-                    if (psPresenceState == 2)
+                    if (psPresenceState == (uint)PresenceState.Absent)
                     {
                         nResult = RADIO_STATUS_ABSENT;
                     }
-                    if (psPresenceState == 1)
+                    if (psPresenceState == (uint)PresenceState.Present)
                     {
                         nResult = RADIO_STATUS_PRESENT;
                     }
-                    if (psPresenceState == 0)
+                    if (psPresenceState == (uint)PresenceState.Unknown)
                     {
                         nResult = RADIO_STATUS_UNKNOWN;
                     }
