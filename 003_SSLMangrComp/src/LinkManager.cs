@@ -65,14 +65,14 @@ namespace SSLMangrComp
             IServerListener listener;
             if (mode == SubscriptionType.Secure)
             {
-                m_tlsListener.StartListner(pnAddress, m_config.ConCfCACert, m_config.ConCfClientCert, DHParamPath, m_config.ConCfPassPhrase, m_config.ConCfCipherSuite, mode);
+                m_tlsListener.StartListener(pnAddress, m_config.ConCfCACert, m_config.ConCfClientCert, DHParamPath, m_config.ConCfPassPhrase, m_config.ConCfCipherSuite, mode);
                 m_tlsClient.Connect(pnAddress, (int)m_config.ConCfPort, m_config.ConCfCACert, m_config.ConCfClientCert, m_config.ConCfPassPhrase, m_config.ConCfCipherSuite);
                 client = m_tlsClient;
                 listener = m_tlsListener;
             }
             else
             {
-                m_udpConnector.StartListner(0);
+                m_udpConnector.StartListener(0);
                 m_udpConnector.Connect(pnAddress, (int)m_config.ConCfPort);
                 client = m_udpConnector;
                 listener = m_udpConnector;

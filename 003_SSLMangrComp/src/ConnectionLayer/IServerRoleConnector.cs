@@ -11,8 +11,8 @@ namespace SSLMangrComp.ConnectionLayer
     // This interface is to unify the implementation of the server role from the client prespective
     interface IServerListener
     {
-        void StartListner(IPAddress pnIPAddress, string CACertificateFile, string ClientKeyFile, string DHParamFilePath, string ClientKeyPassphrase, string CipherSuite, SubscriptionType LMode);
-        void StartListner(int port);
+        void StartListener(IPAddress pnIPAddress, string CACertificate, string ClientKey, string DHParamFilePath, string ClientKeyPassphrase, string CipherSuite, SubscriptionType LMode);
+        void StartListener(int port);
         void ShutdownServer();
         bool IsServerRunning();
         int getPortNumber();

@@ -19,7 +19,7 @@ namespace SSLMangrComp.ConnectionLayer
         private X509Chain m_caCerts;
         private string m_cipherSuite;
 
-        public void StartListner(IPAddress pnIPAddress, string CACertificateFile, string ClientKeyFile, string DHParamFilePath, string ClientKeyPassphrase, string CipherSuite, SubscriptionType LMode)
+        public void StartListener(IPAddress pnIPAddress, string CACertificate, string ClientKey, string DHParamFilePath, string ClientKeyPassphrase, string CipherSuite, SubscriptionType LMode)
         {
             ShutdownServer();
             // The deployed DH parameters must be there; the .NET TLS behind the wrapper takes none
@@ -35,8 +35,8 @@ namespace SSLMangrComp.ConnectionLayer
             }
             try
             {
-                m_caCerts = new X509Chain(X509Certificate.FromDER(new BIO(Convert.FromBase64String(CACertificateFile))).PEM);
-                m_cert = X509Certificate.FromPKCS12(new BIO(Convert.FromBase64String(ClientKeyFile)), ClientKeyPassphrase);
+                m_caCerts = new X509Chain(X509Certificate.FromDER(new BIO(Convert.FromBase64String(CACertificate))).PEM);
+                m_cert = X509Certificate.FromPKCS12(new BIO(Convert.FromBase64String(ClientKey)), ClientKeyPassphrase);
                 m_cipherSuite = CipherSuite;
                 m_listener = new TcpListener(IPAddress.Any, 0);
                 m_listener.Start();
@@ -50,7 +50,7 @@ namespace SSLMangrComp.ConnectionLayer
             new Thread(Listen) { IsBackground = true }.Start(m_listener);
         }
 
-        public void StartListner(int port)
+        public void StartListener(int port)
         {
             // Empty
         }

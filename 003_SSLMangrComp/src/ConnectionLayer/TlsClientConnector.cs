@@ -43,10 +43,10 @@ namespace SSLMangrComp.ConnectionLayer
         //If client couldn't get all the requirments stated in the above parameters 
         //connection will be termainted.
         public void Connect(System.Net.IPAddress pnIPAddress,int portNumber,
-                            string CACertificateFilename, 
-                            string ClientKeyFilename,
+                            string CACertificate, 
+                            string ClientKey,
                             string ClientKeyPassphrase,
-                            string CpiherSuite)
+                            string CipherSuite)
         {
             if (sslStream != null)
             {
@@ -55,20 +55,20 @@ namespace SSLMangrComp.ConnectionLayer
 
             try
             {
-                // We are creating Certificate list and passing it to OpenSsl Library to validate cert's of the server
-                X509List myCertCol = new X509List();
-                X509Certificate myCert = X509Certificate.FromDER(new BIO(Convert.FromBase64String(CACertificateFilename)));
-                X509Certificate cert = X509Certificate.FromPKCS12(new BIO(Convert.FromBase64String(ClientKeyFilename)), ClientKeyPassphrase);
-                myCertCol.Add(cert);
-                caCerts = new X509Chain(myCert.PEM);
+                // We are creating the client's certificate list, and the CA certificate that OpenSsl Library validates the server's cert against
+                X509List clientCerts = new X509List();
+                X509Certificate caCert = X509Certificate.FromDER(new BIO(Convert.FromBase64String(CACertificate)));
+                X509Certificate cert = X509Certificate.FromPKCS12(new BIO(Convert.FromBase64String(ClientKey)), ClientKeyPassphrase);
+                clientCerts.Add(cert);
+                caCerts = new X509Chain(caCert.PEM);
                 // We are creating a TcpClient given by the .NET library
                 client = new TcpClient(pnIPAddress.ToString(), portNumber);
                 // We pass the TcpClient to SslStream for securly sending bytes over the TcpClient
                 sslStream = new OpenSSL.SslStream(client.GetStream(), false, new RemoteCertificateValidationHandler(ValidateRemoteCert), new LocalCertificateSelectionHandler(clientCertificateSelectionCallback));
 
-                bool saveCipherList = sslStream.SetCipherList(CpiherSuite);
+                sslStream.SetCipherList(CipherSuite);
 
-                sslStream.AuthenticateAsClient(pnIPAddress.ToString(), myCertCol, caCerts, TlsProtocols, SslStrength.All, false);
+                sslStream.AuthenticateAsClient(pnIPAddress.ToString(), clientCerts, caCerts, TlsProtocols, SslStrength.All, false);
 
                  // Mutually Authenticated client or not
                 if (sslStream.IsMutuallyAuthenticated == false)
@@ -156,49 +156,49 @@ namespace SSLMangrComp.ConnectionLayer
         // certification is expired or not yet active
         public bool ValidateRemoteCert(object obj, X509Certificate cert, X509Chain chain, int depth, VerifyResult result)
         {
-            bool bIsProblem = false;
+            bool bIsValid = false;
             switch (result)
             {
                 case VerifyResult.X509_V_OK:
-                    bIsProblem = true;
+                    bIsValid = true;
                     break;
 
                 case VerifyResult.X509_V_ERR_CERT_NOT_YET_VALID:
                 case VerifyResult.X509_V_ERR_ERROR_IN_CERT_NOT_BEFORE_FIELD:
                     ER.SetErrorReportCategory(ErrorCategory.CertificateError);
                     ER.SetErrorReportId(ErrorID.CertificateNotYetActive);
-                    bIsProblem = false;
+                    bIsValid = false;
                     break;
 
                 case VerifyResult.X509_V_ERR_CERT_HAS_EXPIRED:
                 case VerifyResult.X509_V_ERR_ERROR_IN_CERT_NOT_AFTER_FIELD:
                     ER.SetErrorReportCategory(ErrorCategory.CertificateError);
                     ER.SetErrorReportId(ErrorID.CertificateExpired);
-                    bIsProblem = false;
+                    bIsValid = false;
                     break;
 
                 case VerifyResult.X509_V_ERR_UNABLE_TO_GET_ISSUER_CERT:
                 case VerifyResult.X509_V_ERR_UNABLE_TO_VERIFY_LEAF_SIGNATURE:
                 case VerifyResult.X509_V_ERR_UNABLE_TO_GET_ISSUER_CERT_LOCALLY:
                 case VerifyResult.X509_V_ERR_CERT_UNTRUSTED:
-                    bIsProblem = CheckCert(cert, caCerts);
+                    bIsValid = CheckCert(cert, caCerts);
                     break;
                 case VerifyResult.X509_V_ERR_DEPTH_ZERO_SELF_SIGNED_CERT:
-                    bIsProblem = CheckCert(cert, caCerts);
-                    if (bIsProblem == false)
+                    bIsValid = CheckCert(cert, caCerts);
+                    if (bIsValid == false)
                     {
                         ER.SetErrorReportCategory(ErrorCategory.CertificateError);
                         ER.SetErrorReportId(ErrorID.CertificateNotSigned);
                     }
                     break;
                 case VerifyResult.X509_V_ERR_SELF_SIGNED_CERT_IN_CHAIN:
-                    bIsProblem = CheckCert(cert, caCerts);
+                    bIsValid = CheckCert(cert, caCerts);
                     break;
                 default:
-                    bIsProblem = false;
+                    bIsValid = false;
                     break;
             }
-            return bIsProblem;
+            return bIsValid;
         }
 
         // This method will allow us to choose the certification to authenticate a trusted connection, choose the certification 

@@ -32,7 +32,7 @@ namespace SSLMangrComp.ConnectionLayer
             }
         }
 
-        public void Connect(IPAddress pnIPAddress, int portNumber, string CACertificate, string ClientKey, string ClientKeyPassphrase, string CpiherSuite)
+        public void Connect(IPAddress pnIPAddress, int portNumber, string CACertificate, string ClientKey, string ClientKeyPassphrase, string CipherSuite)
         {
             // Empty
         }
@@ -61,7 +61,7 @@ namespace SSLMangrComp.ConnectionLayer
         }
 
         // Listens on the port (0: an ephemeral one) until shut down or until nothing came within the timeout
-        public void StartListner(int port)
+        public void StartListener(int port)
         {
             ShutdownServer();
             m_listener = new UdpClient(port);
@@ -69,7 +69,7 @@ namespace SSLMangrComp.ConnectionLayer
             new Thread(Listen) { IsBackground = true }.Start(m_listener);
         }
 
-        public void StartListner(IPAddress pnIPAddress, string CACertificateFile, string ClientKeyFile, string DHParamFilePath, string ClientKeyPassphrase, string CipherSuite, SubscriptionType LMode)
+        public void StartListener(IPAddress pnIPAddress, string CACertificate, string ClientKey, string DHParamFilePath, string ClientKeyPassphrase, string CipherSuite, SubscriptionType LMode)
         {
             // Empty
         }

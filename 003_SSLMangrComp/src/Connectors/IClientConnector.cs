@@ -6,7 +6,7 @@ namespace SSLMangrComp.Connectors
     //disconnection and write
     interface IClientConnector
     {
-        void Connect(IPAddress pnIPAddress, int portNumber, string CACertificate, string ClientKey, string ClientKeyPassphrase, string CpiherSuite);
+        void Connect(IPAddress pnIPAddress, int portNumber, string CACertificate, string ClientKey, string ClientKeyPassphrase, string CipherSuite);
         void Connect(IPAddress pnIPAddress, int portNumber);
         void ShutdownClient();
         void WriteData(byte[] dataToWrite);
