@@ -9,20 +9,20 @@ namespace CertificateGenerator
     public class CertificateGenerator
     {
         private string CAprivateKeyPassword = "";
-        private string passPhrass = "";
-        private string patchToCACert = "";
-        private string patchToCAKey = "";
+        private string passPhrase = "";
+        private string pathToCACert = "";
+        private string pathToCAKey = "";
         private string generatedKeyFilePath = "";
-        private int vaildYears = 20;
+        private int validYears = 20;
         private string DHkeyPath = "";
 
-        public CertificateGenerator(string sCAprivateKeyPassword, string sPassPhrase, string sPatchToCACert, string sPatchToCAKey, string sGeneratedKeyFilePath, string sDHkeyPath, int nVaildYears)
+        public CertificateGenerator(string sCAprivateKeyPassword, string sPassPhrase, string sPathToCACert, string sPathToCAKey, string sGeneratedKeyFilePath, string sDHkeyPath, int nValidYears)
         {
-            vaildYears = nVaildYears;
+            validYears = nValidYears;
             CAprivateKeyPassword = sCAprivateKeyPassword;
-            passPhrass = sPassPhrase;
-            patchToCACert = sPatchToCACert;
-            patchToCAKey = sPatchToCAKey;
+            passPhrase = sPassPhrase;
+            pathToCACert = sPathToCACert;
+            pathToCAKey = sPathToCAKey;
             generatedKeyFilePath = sGeneratedKeyFilePath;
             DHkeyPath = sDHkeyPath;
         }
@@ -39,11 +39,11 @@ namespace CertificateGenerator
         public void generateCerts()
         {
             // Initialize CA key
-            using BIO caKeyFile = BIO.File(patchToCAKey, "r");
+            using BIO caKeyFile = BIO.File(pathToCAKey, "r");
             CryptoKey keyCA = new CryptoKey(RSA.FromPrivateKey(caKeyFile, passwordHandler, null));
     
             // Initialize CA certificate
-            using BIO caCertFile = BIO.File(patchToCACert, "r");
+            using BIO caCertFile = BIO.File(pathToCACert, "r");
             X509Certificate certCA = new X509Certificate(caCertFile);
     
             // Generate a new key pair for client certificate
@@ -57,7 +57,7 @@ namespace CertificateGenerator
             // The serial is random. The start date is backdated by one day to allow for clock
             // differences between machines. With the default of 20 years the lifetime is 7300
             // days, which ignores leap days.
-            X509Certificate cert = new X509Certificate(System.Security.Cryptography.RandomNumberGenerator.GetInt32(1, int.MaxValue), name, "/CN=Astro Data Applications 3.0, Presence Notifier, Virtual CA/O=Pritatro_LMR_Customer/C=US", key, DateTime.Now - TimeSpan.FromDays(1), DateTime.Now + TimeSpan.FromDays(vaildYears * 365));
+            X509Certificate cert = new X509Certificate(System.Security.Cryptography.RandomNumberGenerator.GetInt32(1, int.MaxValue), name, "/CN=Astro Data Applications 3.0, Presence Notifier, Virtual CA/O=Pritatro_LMR_Customer/C=US", key, DateTime.Now - TimeSpan.FromDays(1), DateTime.Now + TimeSpan.FromDays(validYears * 365));
             // Critical keyUsage. The extendedKeyUsage values allow both server and client
             // authentication.
             cert.AddExtension(new X509Extension(certCA, cert, "keyUsage", true, "digitalSignature,keyEncipherment,keyAgreement"));
@@ -67,7 +67,7 @@ namespace CertificateGenerator
             cert.Sign(keyCA, MessageDigest.SHA256);
     
             // Export certificate to PKCS #12 file
-            using(PKCS12 p12 = new PKCS12(passPhrass, "NorleFen", key, cert, new OpenSSL.Core.Stack<X509Certificate>(), PKCS12.PBE.SHA1_3DES, PKCS12.PBE.SHA1_3DES, 1))
+            using(PKCS12 p12 = new PKCS12(passPhrase, "NorleFen", key, cert, new OpenSSL.Core.Stack<X509Certificate>(), PKCS12.PBE.SHA1_3DES, PKCS12.PBE.SHA1_3DES, 1))
             {
                 // "w+" truncates any earlier file at this path.
                 using (BIO file = OpenSSL.Core.BIO.File(generatedKeyFilePath, "w+")) 

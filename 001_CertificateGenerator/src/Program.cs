@@ -16,8 +16,8 @@ namespace CertificateGenerator
         static void Main(string[] args)
         {
             string currentPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string patchOfCommonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            string patchOfTemp = Path.GetTempPath();
+            string pathOfCommonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            string pathOfTemp = Path.GetTempPath();
             // Stays false, so the bundled dhparam.pem next to the executable is deployed and no
             // parameters are generated here.
             bool generateDHKey = false;
@@ -26,15 +26,15 @@ namespace CertificateGenerator
             {
                 // Creates each missing level of the shared certificate folder before any file is
                 // written into it.
-                if (!(Directory.Exists(Path.Combine(patchOfCommonData, "Pritatro\\ARSDataAdmin\\Pritatro Default Certificate"))))
+                if (!(Directory.Exists(Path.Combine(pathOfCommonData, "Pritatro\\ARSDataAdmin\\Pritatro Default Certificate"))))
                 {
-                    if (!(Directory.Exists(Path.Combine(patchOfCommonData, "Pritatro\\ARSDataAdmin"))))
+                    if (!(Directory.Exists(Path.Combine(pathOfCommonData, "Pritatro\\ARSDataAdmin"))))
                     {
-                        if (!(Directory.Exists(Path.Combine(patchOfCommonData, "Pritatro"))))
-                            Directory.CreateDirectory(Path.Combine(patchOfCommonData, "Pritatro"));
-                        Directory.CreateDirectory(Path.Combine(patchOfCommonData, "Pritatro\\ARSDataAdmin"));
+                        if (!(Directory.Exists(Path.Combine(pathOfCommonData, "Pritatro"))))
+                            Directory.CreateDirectory(Path.Combine(pathOfCommonData, "Pritatro"));
+                        Directory.CreateDirectory(Path.Combine(pathOfCommonData, "Pritatro\\ARSDataAdmin"));
                     }
-                    Directory.CreateDirectory(Path.Combine(patchOfCommonData, "Pritatro\\ARSDataAdmin\\Pritatro Default Certificate"));
+                    Directory.CreateDirectory(Path.Combine(pathOfCommonData, "Pritatro\\ARSDataAdmin\\Pritatro Default Certificate"));
                 }
 
                 // Generate a password which is used to encrypt the client certificate
@@ -45,8 +45,8 @@ namespace CertificateGenerator
                                                                         sPassPhrase,
                                                                         Path.Combine(currentPath, "cacert.pem"),
                                                                         Path.Combine(currentPath, "cakey.pem"),
-                                                                        Path.Combine(patchOfTemp, "client.pfx"),
-                                                                        Path.Combine(patchOfTemp, "dhparam.pem"),
+                                                                        Path.Combine(pathOfTemp, "client.pfx"),
+                                                                        Path.Combine(pathOfTemp, "dhparam.pem"),
                                                                         20);
                 certGen.generateCerts();
                 if (generateDHKey)
@@ -56,20 +56,20 @@ namespace CertificateGenerator
                 }
 
                 // Move the client.pfx to the Master data directory
-                string DeployPath = Path.Combine(Path.Combine(patchOfCommonData, "Pritatro\\ARSDataAdmin\\Pritatro Default Certificate"), "client.pfx");
+                string pfxDeployPath = Path.Combine(Path.Combine(pathOfCommonData, "Pritatro\\ARSDataAdmin\\Pritatro Default Certificate"), "client.pfx");
                 // File.Copy with overwrite fails on a read-only target, so the attribute is
                 // cleared first.
-                if(File.Exists(DeployPath)
-                   && ((File.GetAttributes(DeployPath) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly))
+                if(File.Exists(pfxDeployPath)
+                   && ((File.GetAttributes(pfxDeployPath) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly))
                 {
-                    File.SetAttributes(DeployPath, FileAttributes.Normal);
+                    File.SetAttributes(pfxDeployPath, FileAttributes.Normal);
                 }
-                File.Copy(Path.Combine(patchOfTemp, "client.pfx"), DeployPath, true);
+                File.Copy(Path.Combine(pathOfTemp, "client.pfx"), pfxDeployPath, true);
                 // Removes the temp copy so only the deployed file holds the exported key.
-                File.Delete(Path.Combine(patchOfTemp, "client.pfx"));
+                File.Delete(Path.Combine(pathOfTemp, "client.pfx"));
 
                 // Save the certificate' passphrase which is used to encrypt client.pfx
-                string pwdFilePath = Path.Combine(Path.Combine(patchOfCommonData, "Pritatro\\ARSDataAdmin\\Pritatro Default Certificate"), "clientPassphrase.pfx.passwd");
+                string pwdFilePath = Path.Combine(Path.Combine(pathOfCommonData, "Pritatro\\ARSDataAdmin\\Pritatro Default Certificate"), "clientPassphrase.pfx.passwd");
                 // File.WriteAllText cannot replace a read-only file, so the attribute is cleared
                 // first.
                 if (File.Exists(pwdFilePath)
@@ -87,16 +87,16 @@ namespace CertificateGenerator
                 File.WriteAllText(pwdFilePath, sPassPhrase);
 
                 // Copy the cacert.pem to the Master data directory
-                string deployPath = Path.Combine(Path.Combine(patchOfCommonData, "Pritatro\\ARSDataAdmin\\Pritatro Default Certificate"), "cacert.pem");
-                if (File.Exists(deployPath)
-                   && ((File.GetAttributes(deployPath) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly))
+                string caCertDeployPath = Path.Combine(Path.Combine(pathOfCommonData, "Pritatro\\ARSDataAdmin\\Pritatro Default Certificate"), "cacert.pem");
+                if (File.Exists(caCertDeployPath)
+                   && ((File.GetAttributes(caCertDeployPath) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly))
                 {
-                    File.SetAttributes(deployPath, FileAttributes.Normal);
+                    File.SetAttributes(caCertDeployPath, FileAttributes.Normal);
                 }
-                File.Copy(Path.Combine(currentPath, "cacert.pem"), deployPath, true);
+                File.Copy(Path.Combine(currentPath, "cacert.pem"), caCertDeployPath, true);
 
                 // Save the Diffie Hellman parameters
-                string dhkeyPath = Path.Combine(Path.Combine(patchOfCommonData, "Pritatro\\ARSDataAdmin\\Pritatro Default Certificate"), "dhparam.pem");
+                string dhkeyPath = Path.Combine(Path.Combine(pathOfCommonData, "Pritatro\\ARSDataAdmin\\Pritatro Default Certificate"), "dhparam.pem");
                 if (File.Exists(dhkeyPath)
                    && ((File.GetAttributes(dhkeyPath) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly))
                 {
@@ -106,8 +106,8 @@ namespace CertificateGenerator
                 // bundled file is the source.
                 if(generateDHKey)
                 {
-                    File.Copy(Path.Combine(patchOfTemp, "dhparam.pem"), dhkeyPath, true);
-                    File.Delete(Path.Combine(patchOfTemp, "dhparam.pem"));
+                    File.Copy(Path.Combine(pathOfTemp, "dhparam.pem"), dhkeyPath, true);
+                    File.Delete(Path.Combine(pathOfTemp, "dhparam.pem"));
                 }
                 else
                 {
@@ -120,13 +120,13 @@ namespace CertificateGenerator
             {
                 // Temp files from a partial run are removed before reporting, so no exported key
                 // is left in the temp folder.
-                if (File.Exists(Path.Combine(patchOfTemp, "client.pfx")))
+                if (File.Exists(Path.Combine(pathOfTemp, "client.pfx")))
                 {
-                    File.Delete(Path.Combine(patchOfTemp, "client.pfx"));
+                    File.Delete(Path.Combine(pathOfTemp, "client.pfx"));
                 }
-                if (generateDHKey && File.Exists(Path.Combine(patchOfTemp, "dhparam.pem")))
+                if (generateDHKey && File.Exists(Path.Combine(pathOfTemp, "dhparam.pem")))
                 {
-                    File.Delete(Path.Combine(patchOfTemp, "dhparam.pem"));
+                    File.Delete(Path.Combine(pathOfTemp, "dhparam.pem"));
                 }
                 Console.WriteLine("Error: Certs Secure keys not generated. " + e.Message);
                 // A nonzero exit code lets a calling installer or script detect the failure.
