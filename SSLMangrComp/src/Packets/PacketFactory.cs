@@ -10,7 +10,7 @@ namespace SSLMangrComp.Packets
         /// handle it to reduce complexity in the class.
         /// </summary>
         /// <param name="data">byte array of data that has been recieved.</param>
-        /// <param name="lengthbytes">length of byte array</param>
+        /// <param name="lengthbytes">number of length-prefix bytes before the message</param>
         /// <returns>object of packetbase</returns>
         public static PacketBase GetPacket(byte[] data, ushort lengthbytes)
         {
