@@ -197,12 +197,8 @@ namespace SSLMangrComp
             m_ER.ResetErrorReport();
         }
 
-        // Placeholder handlers used to register and unregister for the events
+        // Placeholder handler used to register and unregister for the PacketReceived event
         private void ConnectionManager_PacketReceived(Packets.PacketBase packet)
-        {
-        }
-
-        private void ConnectionManager_ErrorReceived(ErrorReport report)
         {
         }
 
